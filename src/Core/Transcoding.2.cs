@@ -7,6 +7,7 @@
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using Microsoft.AspNetCore.Http;
 
 namespace PC2TV.Core;

@@ -9,6 +9,7 @@
  */
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

@@ -1,0 +1,19 @@
+using PC2TV.Core;
+using Xunit;
+
+namespace PC2TV.Tests;
+
+public class ClockSyncTests
+{
+    [Fact]
+    public void TheLowestRoundTripSetsTheOffset()
+    {
+        var clock = new ClockSync();
+        clock.Add(1000, 1040, 5020);
+        clock.Add(2000, 2400, 6500);
+        Assert.Equal(4000, clock.Offset);
+        Assert.Equal(40, clock.Rtt);
+        Assert.Equal(5000, clock.ToBox(1000));
+        Assert.Equal(1000, clock.ToPc(5000));
+    }
+}
