@@ -31,7 +31,9 @@ public sealed class Discovery : IDisposable {
     // probe on every attempt: a NIC that comes up or an AP that rebooted mid-run is
     // reachable only from the next probe, and several broadcasts beat one lost probe
     public void Search() {
-        foreach (var broadcast in BroadcastAddresses()) {
+        // PC2TV_DISCOVERY names the one address to probe instead of the broadcasts.
+        var only = Environment.GetEnvironmentVariable("PC2TV_DISCOVERY");
+        foreach (var broadcast in string.IsNullOrEmpty(only) ? BroadcastAddresses() : new[] { IPAddress.Parse(only) }) {
             try { udp.Send(Probe, Probe.Length, new IPEndPoint(broadcast, 47800)); } catch { }
         }
     }
