@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using Track = System.Windows.Controls.Primitives.Track;
 
 namespace PC2TV.Skins;
 
