@@ -167,7 +167,7 @@ public partial class TerminalSkin : SkinBase
                 _                => ("info ", Teal),
             };
             InfoText.Inlines.Add(new Run(prefix) { Foreground = pb, FontWeight = FontWeights.Bold });
-            InfoText.Inlines.Add(new Run(v.Info) { Foreground = v.InfoKind == InfoKind.Info ? Sub : pb });
+            InfoText.Inlines.Add(new Run(v.Info) { Foreground = v.InfoKind == InfoKind.Normal ? Sub : pb });
         }
     }
 
