@@ -11,7 +11,7 @@ namespace PC2TV.Stubs;
 
 internal static class Program
 {
-    private const string Help = "<tv> play | pause | toggle | seek <seconds> | next | prev | browse [folderId [path]] | open <mediaId> | limits <height> | fail [text]; quit";
+    private const string Help = "<tv> play | pause | toggle | seek <seconds> | next | prev | stop | browse [folderId [path]] | open <mediaId> | limits <height> | fail [text]; quit";
 
     private static async Task Main(string[] args)
     {
@@ -51,6 +51,7 @@ internal static class Program
             {
                 case "play" or "pause" or "toggle" or "next" or "prev": tv!.Request(words[0]); break;
                 case "seek" when double.TryParse(Arg(1), out var s): tv!.Request("seek", (long)(s * 1000)); break;
+                case "stop": tv!.StopLocally(); break;
                 case "browse": tv!.Browse(Arg(1), Arg(2)); break;
                 case "open" when Arg(1) is { } id: tv!.Open(id); break;
                 case "limits" when int.TryParse(Arg(1), out var h): tv!.Limits(h); break;

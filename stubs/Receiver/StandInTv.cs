@@ -219,13 +219,7 @@ public sealed class StandInTv
                 if (State == "playing") Pause(now);
                 else if (State is "paused" or "ended") Play(State == "ended" ? 0 : basePosition, now);
                 break;
-            case "stop":
-                startSeq++; loadSeq++;
-                MediaId = Title = Reason = loadUrl = error = null;
-                State = "idle";
-                basePosition = durationMs = 0;
-                subtitleLabels = [];
-                break;
+            case "stop": Stopped(); break;
             case "seek": Seek(Long(m, "positionMs"), now); break;
             case "seekBy": Seek(PositionAt(now) + Long(m, "deltaMs"), now); break;
             case "syncSeek":
@@ -259,6 +253,15 @@ public sealed class StandInTv
         SendState();
     }
 
+    private void Stopped()
+    {
+        startSeq++; loadSeq++;
+        MediaId = Title = Reason = loadUrl = error = null;
+        State = "idle";
+        basePosition = durationMs = 0;
+        subtitleLabels = [];
+    }
+
     private void Load(JsonObject m, long now)
     {
         var seq = ++loadSeq;
@@ -286,7 +289,8 @@ public sealed class StandInTv
             try
             {
                 if (FailOriginals is { } fail && media.StartsWith("/media/")) throw new Exception(fail);
-                await Fetch(media, seq);
+                // A transcoded stream starts where the load does.
+                await Fetch(media.StartsWith("/tx/") && Long(m, "startMs") > 0 ? media + "&t=" + Long(m, "startMs") : media, seq);
                 foreach (var (label, url) in subs)
                 {
                     try
@@ -439,6 +443,16 @@ public sealed class StandInTv
         lock (gate)
             Send(new JsonObject { ["type"] = "request", ["action"] = action, ["mediaId"] = MediaId,
                                   ["positionMs"] = action == "seek" ? positionMs : PositionAt(Clock) });
+    }
+
+    /// <summary>The TV's own stop button: it leaves the media without the PC.</summary>
+    public void StopLocally()
+    {
+        lock (gate)
+        {
+            Stopped();
+            SendState();
+        }
     }
 
     public void Browse(string? folderId = null, string? path = null)
