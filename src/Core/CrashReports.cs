@@ -164,7 +164,9 @@ public static class CrashReports {
     private static async Task<int?> PostAsync(string body, string key) {
         // The first non-null status is returned, so an HTTP error from the first receiver is
         // final. Only a transport failure moves on to the next URL.
-        foreach (var url in Urls) if (await PostAsync(url, body, key) is { } status) return status;
+        // PC2TV_CRASH_URL, when set, is the one receiver (a stand-in on this machine).
+        foreach (var url in Environment.GetEnvironmentVariable("PC2TV_CRASH_URL") is { Length: > 0 } one ? [one] : Urls)
+            if (await PostAsync(url, body, key) is { } status) return status;
         return null;
     }
 

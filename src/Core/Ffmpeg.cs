@@ -18,11 +18,17 @@ namespace PC2TV.Core;
 // next to the app, PATH) or fetching a checksum-verified build automatically.
 public static class Ffmpeg {
     // release essentials build, served directly by gyan.dev
-    private const string DownloadUrl = "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip";
+    private const string Builds = "https://www.gyan.dev/ffmpeg/builds";
+    private const string DownloadUrl = Builds + "/ffmpeg-release-essentials.zip";
     // the current release version names the same essentials zip on the GitHub
     // release mirror; the mirror is tried first, gyan.dev directly is the fallback
-    private const string VersionUrl = "https://www.gyan.dev/ffmpeg/builds/release-version";
-    private const string MirrorUrl = "https://github.com/GyanD/codexffmpeg/releases/download/{0}/ffmpeg-{0}-essentials_build.zip";
+    private const string VersionUrl = Builds + "/release-version";
+    private const string Releases = "https://github.com/GyanD/codexffmpeg/releases/download";
+    private const string MirrorUrl = Releases + "/{0}/ffmpeg-{0}-essentials_build.zip";
+
+    // PC2TV_FFMPEG_URL, when set, replaces both hosts' bases, so every file is fetched under it.
+    private static string From(string url) => Environment.GetEnvironmentVariable("PC2TV_FFMPEG_URL") is { Length: > 0 } home
+        ? home.TrimEnd('/') + url[(url.StartsWith(Builds, StringComparison.Ordinal) ? Builds : Releases).Length..] : url;
 
     public static string? Exe => Find();
 
@@ -102,7 +108,7 @@ public static class Ffmpeg {
     public static async Task DownloadAsync(IProgress<double> progress, CancellationToken cancel) {
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("PC2TV");
-        var shaText = await http.GetStringAsync("https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip.sha256", cancel);
+        var shaText = await http.GetStringAsync(From(DownloadUrl + ".sha256"), cancel);
         // The first whitespace-separated token of the checksum file is the expected hash,
         // lowercased to match the computed one.
         var expected = shaText.Trim().Split([' ', '\t', '\r', '\n'])[0].ToLowerInvariant();
@@ -110,13 +116,13 @@ public static class Ffmpeg {
         var zip = Path.Combine(Folder, "download.zip");
         HttpResponseMessage? response = null;
         try {
-            var version = (await http.GetStringAsync(VersionUrl, cancel)).Trim();
-            response = await http.GetAsync(string.Format(MirrorUrl, version), HttpCompletionOption.ResponseHeadersRead, cancel);
+            var version = (await http.GetStringAsync(From(VersionUrl), cancel)).Trim();
+            response = await http.GetAsync(From(string.Format(MirrorUrl, version)), HttpCompletionOption.ResponseHeadersRead, cancel);
             // A non-success mirror response is disposed and replaced by the direct download. Only
             // HttpRequestException falls back; cancellation still propagates.
             if (!response.IsSuccessStatusCode) { response.Dispose(); response = null; }
         } catch (HttpRequestException) { } // version lookup or mirror failed: fall back to gyan.dev
-        response ??= await http.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancel);
+        response ??= await http.GetAsync(From(DownloadUrl), HttpCompletionOption.ResponseHeadersRead, cancel);
         using (response) {
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength ?? 0;

@@ -70,7 +70,8 @@ public static class Updater
     private static async Task<string> ReadManifestAsync()
     {
         Exception? last = null;
-        foreach (var url in ManifestUrls)
+        // PC2TV_UPDATE_URL, when set, is the one manifest read (a stand-in on this machine).
+        foreach (var url in Environment.GetEnvironmentVariable("PC2TV_UPDATE_URL") is { Length: > 0 } one ? [one] : ManifestUrls)
         {
             try
             {
