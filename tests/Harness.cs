@@ -28,6 +28,7 @@ static class TestEnv
         if (Environment.GetEnvironmentVariable("PC2TV_FFMPEG") == null && File.Exists("/usr/bin/ffmpeg"))
             Environment.SetEnvironmentVariable("PC2TV_FFMPEG", "/usr/bin/ffmpeg");
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(root, true);
     }
 
     public static string TempDir() => Directory.CreateTempSubdirectory("pc2tv").FullName;
