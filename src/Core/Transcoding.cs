@@ -285,9 +285,9 @@ public static partial class Transcoding
         ceiling = Math.Min(ceiling, height);
         // Only the NVENC and QSV HEVC encoders produce 10-bit output.
         var ten = codec is "hevc_nvenc" or "hevc_qsv";
-        // An HDR source whose plan doesn't tone-map keeps HDR tagging through the last plan value,
-        // which Arguments reads as Hdr.
-        var toneMap = hdrCodec && ten && tvTakes;
+        // An HDR source is tone-mapped unless a 10-bit encoder and a TV that takes HDR keep it;
+        // Arguments then tags the output as HDR.
+        var toneMap = hdrCodec && !(ten && tvTakes);
         // A target height equal to the source is stored as 0, which makes Arguments leave out the
         // scale filter.
         return new(reason, codec, ceiling == height ? 0 : ceiling, ten, toneMap, hdrCodec && !toneMap);
