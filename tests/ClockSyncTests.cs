@@ -16,4 +16,17 @@ public class ClockSyncTests
         Assert.Equal(5000, clock.ToBox(1000));
         Assert.Equal(1000, clock.ToPc(5000));
     }
+
+    [Fact]
+    public void ImpossibleRoundTripsAreIgnoredAndOldSamplesExpire()
+    {
+        var clock = new ClockSync();
+        clock.Add(1000, 990, 9000);
+        clock.Add(1000, 3500, 9000);
+        Assert.False(clock.HasSample);
+        clock.Add(1000, 1010, 5005);
+        // Twelve later samples push the best one out of the window.
+        for (var i = 0; i < 12; i++) clock.Add(2000, 2040, 7020);
+        Assert.Equal((40, 5000), (clock.Rtt, clock.Offset));
+    }
 }
