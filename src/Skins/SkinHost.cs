@@ -12,7 +12,7 @@ public enum RemoteAction
     Play, Pause, Toggle, Stop, Prev, Next, Back, Forward,
     VolumeDown, VolumeUp, Mute, Audio, Subtitles, Aspect,
     TvStyle, Open, Devices, Mode, Menu, Playlist, Skin,
-    Minimize, Close, Up, ChooseFolder
+    Minimize, Close, Up, ChooseFolder, Maximize, Sync, ClearPlaylist
 }
 
 public enum InfoKind { Normal, Warning, Error }
