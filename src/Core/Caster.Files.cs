@@ -60,7 +60,8 @@ public sealed partial class Caster
             return;
         }
         var format = await Transcoding.ProbeAsync(path);
-        var hdr = MediaProbe.Hdr(path);
+        // The HDR scan reads the file's ends, so it stays off the window's thread.
+        var hdr = await Task.Run(() => MediaProbe.Hdr(path));
         await Do(() => Load(group, path, format, hdr));
     }
 
