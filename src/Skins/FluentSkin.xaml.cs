@@ -49,8 +49,7 @@ public partial class FluentSkin : SkinBase
         // Technical format as MiniSkin builds it: the HDR/4K flag in the accent colour, then the
         // other lit badges, less the TV names, muted.
         FormatText.Inlines.Clear();
-        string flag = string.Join(" ", v.Badges.Where(b => b.Text is "4K" or "HDR10" or "HLG" or "DV").Select(b => b.Text));
-        string dim = string.Join(" · ", v.Badges.Where(b => b.Lit && !(b.Text is "4K" or "HDR10" or "HLG" or "DV") && !b.Text.EndsWith(" TV")).Select(b => b.Text));
+        var (flag, dim) = SkinBrush.Tags(v.Badges);
         if (flag.Length > 0) FormatText.Inlines.Add(new Run(flag + "  ") { Foreground = Accent, FontWeight = FontWeights.SemiBold });
         // With no lit tags and no media this run shows the drop hint MiniSkin shows.
         FormatText.Inlines.Add(new Run(dim.Length > 0 ? dim : (v.HasMedia ? "" : Loc.T("Mini.Drop"))) { Foreground = Dim });

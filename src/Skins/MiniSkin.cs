@@ -51,11 +51,7 @@ public partial class MiniSkin : SkinBase
         // Technical format: the green HDR/4K flag plus a muted tag built
         // from the other lit badges.
         FormatText.Inlines.Clear();
-        // The flag takes these four badges whether lit or not; dim takes only lit badges,
-        // excluding those four and any ending in " TV". For example, lit "4K", "HEVC" and "Bedroom
-        // TV" give flag "4K" and dim "HEVC".
-        string flag = string.Join(" ", v.Badges.Where(b => b.Text is "4K" or "HDR10" or "HLG" or "DV").Select(b => b.Text));
-        string dim = string.Join(" · ", v.Badges.Where(b => b.Lit && !(b.Text is "4K" or "HDR10" or "HLG" or "DV") && !b.Text.EndsWith(" TV")).Select(b => b.Text));
+        var (flag, dim) = SkinBrush.Tags(v.Badges);
         if (flag.Length > 0) FormatText.Inlines.Add(new Run(flag + "  ") { Foreground = Green, FontWeight = FontWeights.SemiBold });
         // This run is always added. With no lit tags and no media it shows the drop hint; with
         // media but no lit tags it is empty.
@@ -129,6 +125,15 @@ public partial class MiniSkin : SkinBase
 
 internal static class SkinBrush
 {
+    /// <summary>
+    /// The format line's two parts, which MiniSkin and FluentSkin share: the flag takes the 4K and
+    /// HDR badges whether lit or not; dim takes only lit badges, less those four and any ending in
+    /// " TV". For example, lit "4K", "HEVC" and "Bedroom TV" give flag "4K" and dim "HEVC".
+    /// </summary>
+    public static (string Flag, string Dim) Tags(IReadOnlyList<Badge> badges) =>
+        (string.Join(" ", badges.Where(b => b.Text is "4K" or "HDR10" or "HLG" or "DV").Select(b => b.Text)),
+         string.Join(" · ", badges.Where(b => b.Lit && !(b.Text is "4K" or "HDR10" or "HLG" or "DV") && !b.Text.EndsWith(" TV")).Select(b => b.Text)));
+
     public static Brush Of(byte r, byte g, byte b)
     {
         SolidColorBrush brush = new SolidColorBrush(Color.FromRgb(r, g, b));
