@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             if (file != null) _ = FetchThumbnail(file);
         }
         var boxes = caster.Boxes;
-        crashState = (boxes.Count, boxes.Count(b => b.State.Str("state") == "playing"));
+        crashState = (boxes.Count, caster.Playing);
         long position = caster.PositionMs, duration = caster.DurationMs;
         var title = caster.Title;
         var format = caster.Format;

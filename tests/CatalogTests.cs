@@ -32,7 +32,7 @@ public class CatalogTests
         Assert.Equal("Kids", (string?)items[0]!["name"]);
         Assert.True((bool)items[0]!["isDirectory"]!);
         var film = items[1]!;
-        Assert.Equal(Caster.MediaIdFor(Path.Combine(dir, "Film.mkv")), (string?)film["mediaId"]);
+        Assert.Equal(Catalog.MediaId(Path.Combine(dir, "Film.mkv")), (string?)film["mediaId"]);
         Assert.Equal(1234, (long)film["size"]!);
         Assert.Equal("Film.mkv", (string?)film["path"]);
         Assert.Equal($"/thumb/{film["mediaId"]}.jpg", (string?)film["thumb"]);

@@ -14,8 +14,11 @@ public sealed record FolderItem(LibraryEntry Entry, bool Watched, int Percent);
 
 public sealed partial class Caster
 {
-    /// <summary>What was opened under a media id: the file, its subtitle files with their URLs, the probe and HDR flavour.</summary>
-    private sealed record Opened(string Path, List<(SubtitleFile File, string Url)> Subtitles, MediaFormat? Format, string? Hdr);
+    /// <summary>
+    /// What was opened under a media id: the file, its subtitle files with their URLs, the probe,
+    /// the HDR flavour and the folder's videos for previous and next, listed once at the open.
+    /// </summary>
+    private sealed record Opened(string Path, List<(SubtitleFile File, string Url)> Subtitles, MediaFormat? Format, string? Hdr, List<string> Siblings);
 
     private readonly Dictionary<string, Opened> opened = new();
     private IReadOnlyList<string> encoders = [];
@@ -28,9 +31,6 @@ public sealed partial class Caster
 
     /// <summary>A TV needs a transcode and there is no FFmpeg: the menu offers the download.</summary>
     public bool FfmpegMissing { get; private set; }
-
-    /// <summary>The same file always gets the same id, here and in the catalog.</summary>
-    public static string MediaIdFor(string path) => Catalog.MediaId(path);
 
     public Task OpenFile(string path) => OpenIn(current ?? Together(), path);
 
@@ -67,10 +67,11 @@ public sealed partial class Caster
 
     private void Load(Group group, string path, MediaFormat? format, string? hdr)
     {
-        var id = MediaIdFor(path);
+        // The same file always gets the same id, here and in the catalog.
+        var id = Catalog.MediaId(path);
         var subtitles = Subtitles.FindFor(path)
             .Select(s => (s, Media.RegisterSubtitle(Subtitles.ReadAsUtf8(s.Path), s.Mime))).ToList();
-        opened[id] = new Opened(path, subtitles, format, hdr);
+        opened[id] = new Opened(path, subtitles, format, hdr, Playlist.Siblings(path));
         foreach (var box in group.Boxes) Forget(box);
         // A finished file starts again from the top.
         var watch = Settings.Watch(path);
@@ -239,9 +240,8 @@ public sealed partial class Caster
     private string? Sibling(Group? group, int step)
     {
         if (group?.MediaId is not { } id || !opened.TryGetValue(id, out var file)) return null;
-        var files = Playlist.Siblings(file.Path);
-        var at = files.FindIndex(f => Is(f, file.Path));
-        return at >= 0 && at + step >= 0 && at + step < files.Count ? files[at + step] : null;
+        var at = file.Siblings.FindIndex(f => Is(f, file.Path));
+        return at >= 0 && at + step >= 0 && at + step < file.Siblings.Count ? file.Siblings[at + step] : null;
     }
 
     private void Step(Group? group, int step)

@@ -341,8 +341,10 @@ public sealed partial class Caster : IAsyncDisposable
     /// <summary>A group decides from where it is going, a lone TV from what it reports.</summary>
     public bool IsPlaying => current is { Synced: true } group ? group.WillPlay : PlayState == "playing";
 
-    /// <summary>Whether any TV plays, in any group: the PC is kept awake then.</summary>
-    public bool AnyPlaying => Boxes.Any(b => Protocol.Str(b.State, "state") == "playing");
+    /// <summary>How many TVs play, in any group: the PC is kept awake while any does.</summary>
+    public int Playing => Boxes.Count(b => Protocol.Str(b.State, "state") == "playing");
+
+    public bool AnyPlaying => Playing > 0;
 
     public bool Synced => current?.Synced ?? false;
 
