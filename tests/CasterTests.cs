@@ -11,13 +11,14 @@ namespace PC2TV.Tests;
 
 public class CasterTests
 {
-    /// <summary>A file of random bytes: the stand-in plays whatever it fetched.</summary>
-    static string Film(string dir, string name, int size = 200_000)
+    /// <summary>
+    /// About 200 KB of text: the stand-in plays whatever it fetched, and FFmpeg finds no stream in
+    /// it, as it could now and then in random bytes, which would make Caster convert the file.
+    /// </summary>
+    static string Film(string dir, string name)
     {
         var path = Path.Combine(dir, name);
-        var bytes = new byte[size];
-        Random.Shared.NextBytes(bytes);
-        File.WriteAllBytes(path, bytes);
+        File.WriteAllText(path, string.Concat(Enumerable.Repeat(name + " is not a video\n", 8000)));
         return path;
     }
 
@@ -26,7 +27,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        var film = Film(TestEnv.TempDir(), "Holiday.mkv");
+        var film = Film(new TempDir().Path, "Holiday.mkv");
         await rig.Open(c => c.OpenFile(film));
         await tv.WaitUntil(t => t.State == "playing");
         Assert.Equal(File.ReadAllBytes(film), tv.Fetched);
@@ -41,7 +42,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         var left = Film(dir, "Left.mkv");
         var done = Film(dir, "Done.mkv");
         await rig.Do(c =>
@@ -63,7 +64,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Kitchen", Lang: "de"));
         var tv = rig.Tvs["Kitchen"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         var film = Film(dir, "Film.mkv");
         File.WriteAllBytes(Path.Combine(dir, "Film.rus.srt"), Encoding.GetEncoding(1251).GetBytes("1\n00:00:01,000 --> 00:00:02,000\nПривет\n"));
         await rig.Open(c => c.OpenFile(film));
@@ -78,7 +79,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom", AudioTracks: ["English", "Deutsch"]));
         var tv = rig.Tvs["Bedroom"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         File.WriteAllText(Path.Combine(dir, "Film.en.srt"), "1\n00:00:01,000 --> 00:00:02,000\nHi\n");
         await rig.Open(c => c.OpenFile(Film(dir, "Film.mkv")));
         await tv.WaitUntil(t => t.State == "playing");
@@ -110,7 +111,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         Film(dir, "Episode 10.mkv");
         var second = Film(dir, "Episode 2.mkv");
         Film(dir, "notes.txt");
@@ -130,7 +131,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
         var (bedroom, kitchen) = (rig.Tvs["Bedroom"], rig.Tvs["Kitchen"]);
-        await rig.Open(c => c.OpenFile(Film(TestEnv.TempDir(), "Film.mkv")));
+        await rig.Open(c => c.OpenFile(Film(new TempDir().Path, "Film.mkv")));
         await bedroom.WaitUntil(t => t.State == "playing" && t.StartedAtTv != null);
         await kitchen.WaitUntil(t => t.State == "playing" && t.StartedAtTv != null);
         // Both clocks run at the same rate, so how long ago each started tells the moments apart.
@@ -148,7 +149,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
         var (bedroom, kitchen) = (rig.Tvs["Bedroom"], rig.Tvs["Kitchen"]);
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         await rig.Open(c => c.OpenFile(Film(dir, "Together.mkv")));
         await kitchen.WaitUntil(t => t.State == "playing");
         var loads = kitchen.Received.Count(m => (string?)m["type"] == "load");
@@ -174,7 +175,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
         var kitchen = rig.Tvs["Kitchen"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         await rig.Open(c => c.OpenFile(Film(dir, "Film.mkv")));
         await kitchen.WaitUntil(t => t.State == "playing");
         var id = kitchen.MediaId!;
@@ -213,7 +214,7 @@ public class CasterTests
     public async Task AnUnknownTvPlaysNothing()
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
-        await rig.Open(c => c.OpenFileOn("Garage", Film(TestEnv.TempDir(), "Film.mkv")));
+        await rig.Open(c => c.OpenFileOn("Garage", Film(new TempDir().Path, "Film.mkv")));
         Assert.Equal(InfoLevel.Error, await rig.Get(c => c.InfoLevel));
         Assert.Contains("Garage", await rig.Get(c => c.Info));
         await Task.Delay(300);
@@ -224,7 +225,7 @@ public class CasterTests
     public async Task TheFolderListShowsEntersGoesUpAndOpens()
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         Directory.CreateDirectory(Path.Combine(dir, "Season 1"));
         var inner = Film(Path.Combine(dir, "Season 1"), "Pilot.mkv");
         Film(dir, "b 10.mp4");

@@ -16,7 +16,7 @@ public class CatalogTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         Directory.CreateDirectory(Path.Combine(dir, "Kids"));
         File.WriteAllBytes(Path.Combine(dir, "Film.mkv"), new byte[1234]);
         await rig.Do(c => c.ChooseFolder(dir));
@@ -46,7 +46,7 @@ public class CatalogTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        var dir = TestEnv.TempDir();
+        var dir = new TempDir().Path;
         await rig.Do(c => c.ChooseFolder(dir));
         tv.Browse();
         await tv.WaitUntil(t => t.BrowseAnswers.Count == 1);

@@ -20,7 +20,7 @@ static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        var root = Directory.CreateTempSubdirectory("pc2tv-tests").FullName;
+        var root = Root = Directory.CreateTempSubdirectory("pc2tv-tests").FullName;
         // GetFolderPath gives "" for a folder that does not exist, so both are made.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
@@ -31,7 +31,8 @@ static class TestEnv
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(root, true);
     }
 
-    public static string TempDir() => Directory.CreateTempSubdirectory("pc2tv").FullName;
+    /// <summary>This run's folder, removed when the run ends.</summary>
+    public static string Root { get; private set; } = "";
 
     /// <summary>Removes the saved settings, so a test starts as a first run.</summary>
     public static void FreshSettings()

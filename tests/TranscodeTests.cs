@@ -2,7 +2,6 @@
  * Converting what a TV cannot play, through Caster and stand-in TVs, on small files that Debian's
  * FFmpeg makes here.
  */
-using System.Diagnostics;
 using PC2TV.Core;
 using PC2TV.Stubs;
 using Xunit;
@@ -14,12 +13,11 @@ public class TranscodeTests
     const string AvcOnly = """{"video":["video/avc"],"styles":[]}""";
 
     /// <summary>Two seconds of 256x144 HEVC in Matroska.</summary>
-    static string Hevc()
+    static async Task<string> Hevc()
     {
-        var path = Path.Combine(TestEnv.TempDir(), "Hevc Film.mkv");
-        var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=256x144:rate=25 -t 2 -c:v libx265 -preset ultrafast -x265-params log-level=none \"{path}\"") { RedirectStandardError = true })!;
-        ffmpeg.WaitForExit();
-        Assert.True(File.Exists(path), ffmpeg.StandardError.ReadToEnd());
+        var path = Path.Combine(new TempDir().Path, "Hevc Film.mkv");
+        var (code, log) = await Ffmpeg.Run(Ffmpeg.Exe!, $"-v error -f lavfi -i testsrc=size=256x144:rate=25 -t 2 -c:v libx265 -preset ultrafast -x265-params log-level=none \"{path}\"", TimeSpan.FromSeconds(30));
+        Assert.True(code == 0, log);
         return path;
     }
 
@@ -28,7 +26,7 @@ public class TranscodeTests
     /// <summary>The height of what a TV fetched, by FFmpeg's own report.</summary>
     static async Task<int> Height(byte[] stream)
     {
-        var path = Path.Combine(TestEnv.TempDir(), "fetched.mkv");
+        var path = Path.Combine(new TempDir().Path, "fetched.mkv");
         await File.WriteAllBytesAsync(path, stream);
         return (await Transcoding.ProbeAsync(path))!.Video!.Height;
     }
@@ -38,7 +36,7 @@ public class TranscodeTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Old", CapsJson: AvcOnly), new TvOptions("New"));
         await rig.Do(c => c.SetApart(true));
-        var film = Hevc();
+        var film = await Hevc();
         var (old, @new) = (rig.Tvs["Old"], rig.Tvs["New"]);
         await rig.Open(c => c.OpenFileOn("Old", film));
         await old.WaitUntil(t => t.State == "playing");
@@ -62,7 +60,8 @@ public class TranscodeTests
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
         tv.FailOriginals = "Decoder not found.";
-        await rig.Open(c => c.OpenFile(Hevc()));
+        var film = await Hevc();
+        await rig.Open(c => c.OpenFile(film));
         await tv.WaitUntil(t => t.Url?.Contains("/tx/") == true && t.State == "playing");
         Assert.Equal("Decoder not found", tv.Reason);
         Assert.True(IsMatroska(tv.Fetched));
@@ -73,7 +72,8 @@ public class TranscodeTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
-        await rig.Open(c => c.OpenFile(Hevc()));
+        var film = await Hevc();
+        await rig.Open(c => c.OpenFile(film));
         await tv.WaitUntil(t => t.State == "playing" && t.Url?.Contains("/media/") == true);
         tv.Limits(72);
         await tv.WaitUntil(t => t.Url?.Contains("/tx/") == true && t.State == "playing");

@@ -26,7 +26,6 @@ public class TranscodingTests
     [Fact]
     public async Task ProbeReadsFfmpegsReportOfARealFile()
     {
-        if (Environment.GetEnvironmentVariable("PC2TV_FFMPEG") is null) Environment.SetEnvironmentVariable("PC2TV_FFMPEG", "/usr/bin/ffmpeg");
         using var dir = new TempDir();
         dir.Write("s.srt", Encoding.UTF8.GetBytes("1\n00:00:00,000 --> 00:00:00,900\nHi\n"));
         var ffmpeg = Environment.GetEnvironmentVariable("PC2TV_FFMPEG")!;
