@@ -47,18 +47,25 @@ public class CatalogTests
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
         var tv = rig.Tvs["Bedroom"];
         var dir = new TempDir().Path;
+        File.WriteAllBytes(Path.Combine(dir, "Clip.mp4"), new byte[10]);
         await rig.Do(c => c.ChooseFolder(dir));
         tv.Browse();
         await tv.WaitUntil(t => t.BrowseAnswers.Count == 1);
         var folderId = (string?)tv.BrowseAnswers[0]["items"]![0]!["folderId"];
 
+        tv.Browse(folderId, "");
         tv.Browse(folderId, "../..");
         tv.Browse("nothing", "");
-        await tv.WaitUntil(t => t.BrowseAnswers.Count == 3);
-        Assert.All(tv.BrowseAnswers.Skip(1), a => { Assert.Null(a["items"]); Assert.NotNull(a["error"]); });
+        await tv.WaitUntil(t => t.BrowseAnswers.Count == 4);
+        Assert.All(tv.BrowseAnswers.Skip(2), a => { Assert.Null(a["items"]); Assert.NotNull(a["error"]); });
+        var clip = (string)tv.BrowseAnswers[1]["items"]![0]!["mediaId"]!;
 
+        // The folder removed as the menu does: an id handed out before no longer opens or has a thumbnail.
+        await rig.Do(c => { c.Settings.Libraries.Remove(c.Settings.Libraries.Single()); c.Settings.Save(); });
         tv.Open("0123456789abcdef");
-        await tv.WaitUntil(t => t.Hints.Count == 1);
+        tv.Open(clip);
+        await tv.WaitUntil(t => t.Hints.Count == 2);
+        Assert.Null(await rig.Get(c => c.FileFor(clip)));
         Assert.DoesNotContain(tv.Received, m => (string?)m["type"] == "load");
     }
 }

@@ -73,7 +73,9 @@ public sealed class Catalog
         return items;
     }
 
-    public CatalogEntry? Entry(string mediaId) => entries.GetValueOrDefault(mediaId);
+    /// <summary>The entry behind a handed-out id, while its library folder is still in the settings.</summary>
+    public CatalogEntry? Entry(string mediaId) =>
+        entries.GetValueOrDefault(mediaId) is { } entry && settings.Libraries.Any(l => FolderId(l) == entry.FolderId) ? entry : null;
 
     /// <summary>The shell object, where one can be made; without it Read gives the HDR flavour alone.</summary>
     private object? Shell()
