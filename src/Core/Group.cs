@@ -285,7 +285,8 @@ public sealed class Group : IDisposable
         // Already playing or nothing loaded: nothing to do; otherwise it starts from the frozen
         // basePosition.
         if (masterPlaying || load == null) return;
-        StartAll(basePosition, null);
+        // After the end it starts again from the top.
+        StartAll(AllEnded ? 0 : basePosition, null);
     }
 
     public void Pause()
@@ -392,6 +393,9 @@ public sealed class Group : IDisposable
     /// Boxes that can be commanded: connected and showing the current media.
     /// </summary>
     private IEnumerable<Box> Active => boxes.Where(b => b.IsConnected && b.State != null);
+
+    /// <summary>Every box showing the current media has reported its end.</summary>
+    private bool AllEnded => Active.Any() && Active.All(b => Protocol.Str(b.State, "state") == "ended");
 
     /// <summary>
     /// Before basePc, as with a start scheduled ahead, it stays at basePosition. With base 5000 at
@@ -708,6 +712,14 @@ public sealed class Group : IDisposable
         b.State = media != null && media == MediaId ? m : null;
         b.StateReceivedPc = received;
         if (b.State != null) CheckDrift(b);
+        // Once every box has ended, the timeline stops where they did instead of running on; a
+        // report from before a start's moment still tells of the end before it.
+        if (Synced && masterPlaying && op == null && received >= basePc && AllEnded)
+        {
+            masterPlaying = false;
+            basePosition = Protocol.Long(m, "positionMs");
+            basePc = Protocol.NowMs;
+        }
     }
 
     private void OnReady(Box b, int s)
