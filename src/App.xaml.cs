@@ -96,11 +96,11 @@ public partial class App : System.Windows.Application
         LogStart(e.Args, first);
         if (!first)
         {
-            // A style is sent as its own command; without --tv the TV part is empty, as in
-            // "::style:\tX", and Handle turns that back into null.
-            if (style != null && !exit)
-                ForwardToRunning(StyleCommand + tv + "\t" + style);
-            // A second line is sent unless the launch carried only a style. Priority is exit, then
+            // The running copy resolves a relative path against its own working folder, not this
+            // launch's, so the file goes as a full path.
+            if (file != null)
+                file = Path.GetFullPath(file);
+            // A line is sent unless the launch carried only a style. Priority is exit, then
             // skin, then TV with file, then file, so skin plus file forwards only the skin; a bare
             // launch sends show, or nothing with --background.
             if (style == null || file != null || exit || skin != null)
@@ -111,6 +111,11 @@ public partial class App : System.Windows.Application
                     : file ?? (background ? null : ShowCommand);
                 ForwardToRunning(message);
             }
+            // A style is sent as its own command after that line, so a TV that the file puts in
+            // use is there for it; without --tv the TV part is empty, as in "::style:\tX", and
+            // Handle turns that back into null.
+            if (style != null && !exit)
+                ForwardToRunning(StyleCommand + tv + "\t" + style);
             Shutdown();
             return;
         }

@@ -196,6 +196,7 @@ public sealed partial class Caster : IAsyncDisposable
                     Settings.Tokens[box.Device.Id] = token;
                 if (Settings.Devices.FirstOrDefault(d => d.Id == box.Device.Id) is { } saved) saved.Name = box.Name;
                 Settings.Save();
+                if (stylesDue.Remove(box.Device.Id, out var due)) box.Send(Style(due));
                 break;
             case "limits":
                 OnLimits(group, box);
@@ -263,8 +264,15 @@ public sealed partial class Caster : IAsyncDisposable
 
     private static JsonObject Style(string style) => new() { ["type"] = "style", ["style"] = style };
 
-    /// <summary>The style to the TV named, or to every TV in use when none is.</summary>
-    public void SetTvStyle(string? tv, string style)
+    /// <summary>Styles for TVs in use that have not yet welcomed, by TV id: each goes out at its welcome.</summary>
+    private readonly Dictionary<string, string> stylesDue = new();
+
+    /// <summary>
+    /// The style to the TV named, or to every TV in use when none is. It runs through post, so a
+    /// TV that an open just before puts in use is there, and a TV still connecting gets it once
+    /// it has welcomed.
+    /// </summary>
+    public void SetTvStyle(string? tv, string style) => post(() =>
     {
         var device = tv == null ? null : Find(tv);
         if (tv != null && (device == null || BoxOf(device.Id) == null))
@@ -273,8 +281,9 @@ public sealed partial class Caster : IAsyncDisposable
             return;
         }
         foreach (var box in Boxes.Where(b => device == null || b.Device.Id == device.Id))
-            box.Send(Style(style));
-    }
+            if (box.IsConnected && box.Caps != null) box.Send(Style(style));
+            else stylesDue[box.Device.Id] = style;
+    });
 
     /// <summary>Every connected TV that is not showing its group's file is brought back to it.</summary>
     public void Sync()
