@@ -145,6 +145,26 @@ public class CasterTests
     }
 
     [Fact]
+    public async Task TogetherTheEndStopsTheTimeAndPlayStartsBothFromTheTop()
+    {
+        await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
+        var film = Path.Combine(new TempDir().Path, "Short.mkv");
+        Assert.Equal(0, (await Ffmpeg.Run(Ffmpeg.Exe!, $"-v error -f lavfi -i testsrc=size=128x72:rate=10 -t 2 -c:v libx264 \"{film}\"", TimeSpan.FromSeconds(30))).Code);
+        await rig.Open(c => c.OpenFile(film));
+        foreach (var tv in rig.Tvs.Tvs) await tv.WaitUntil(t => t.State == "ended", 20000);
+        await TestEnv.Until(() => rig.Get(c => c.PlayState == "ended" && !c.IsPlaying).Result, "the window shows the end");
+        await Task.Delay(500);
+        Assert.True(await rig.Get(c => c.DurationMs > 0 && c.PositionMs <= c.DurationMs), "the time stops at the end");
+
+        await rig.Do(c => c.Toggle());
+        foreach (var tv in rig.Tvs.Tvs)
+        {
+            await tv.WaitUntil(t => t.State == "playing");
+            Assert.Equal(0, tv.Received.Last(m => (string?)m["type"] == "start")["positionMs"]!.GetValue<long>());
+        }
+    }
+
+    [Fact]
     public async Task ApartEachTvKeepsItsOwnFileAndSwitchingKeepsThePlay()
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
@@ -208,6 +228,16 @@ public class CasterTests
         Assert.Equal(tv.IssuedToken, tv.HelloToken);
         Assert.Equal(tv.Port, again.Settings.Devices.Single().Port);
         await again.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AStyleSetAtOnceAfterTheStartReachesASavedTv()
+    {
+        await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"));
+        // As App does with --style: the saved TV is still connecting.
+        await rig.Restart();
+        await rig.Do(c => c.SetTvStyle(null, "vivid"));
+        await rig.Tvs["Bedroom"].WaitUntil(t => t.Style == "vivid");
     }
 
     [Fact]
