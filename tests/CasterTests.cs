@@ -149,7 +149,7 @@ public class CasterTests
     {
         await using var rig = await Rig.StartAsync(new TvOptions("Bedroom"), new TvOptions("Kitchen"));
         var film = Path.Combine(new TempDir().Path, "Short.mkv");
-        Assert.Equal(0, (await Ffmpeg.Run(Ffmpeg.Exe!, $"-v error -f lavfi -i testsrc=size=128x72:rate=10 -t 2 -c:v libx264 \"{film}\"", TimeSpan.FromSeconds(30))).Code);
+        Assert.Equal(0, (await Ffmpeg.Run(Ffmpeg.Exe!, $"-v error -f lavfi -i testsrc=size=128x72:rate=10 -t 2 -c:v libx264 -pix_fmt yuv420p \"{film}\"", TimeSpan.FromSeconds(30))).Code);
         await rig.Open(c => c.OpenFile(film));
         foreach (var tv in rig.Tvs.Tvs) await tv.WaitUntil(t => t.State == "ended", 20000);
         await TestEnv.Until(() => rig.Get(c => c.PlayState == "ended" && !c.IsPlaying).Result, "the window shows the end");
