@@ -45,7 +45,7 @@ public sealed class Catalog
     /// <summary>One library folder's subfolders and videos, or null for an unknown id or a path outside it.</summary>
     public JsonArray? List(string folderId, string path)
     {
-        var library = settings.Libraries.FirstOrDefault(l => FolderId(l) == folderId);
+        var library = Library(folderId);
         if (library == null || MediaLibrary.Resolve(library.Path, path) is not { } dir) return null;
         var items = new JsonArray();
         foreach (var e in MediaLibrary.List(dir))
@@ -75,7 +75,10 @@ public sealed class Catalog
 
     /// <summary>The entry behind a handed-out id, while its library folder is still in the settings.</summary>
     public CatalogEntry? Entry(string mediaId) =>
-        entries.GetValueOrDefault(mediaId) is { } entry && settings.Libraries.Any(l => FolderId(l) == entry.FolderId) ? entry : null;
+        entries.GetValueOrDefault(mediaId) is { } entry && Library(entry.FolderId) != null ? entry : null;
+
+    /// <summary>The library folder behind an id, while it is in the settings.</summary>
+    private LibraryFolder? Library(string folderId) => settings.Libraries.FirstOrDefault(l => FolderId(l) == folderId);
 
     /// <summary>The shell object, where one can be made; without it Read gives the HDR flavour alone.</summary>
     private object? Shell()
