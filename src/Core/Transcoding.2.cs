@@ -113,7 +113,9 @@ public static partial class Transcoding
             // it.
             var quiet = context.RequestAborted.IsCancellationRequested || stopped;
             try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch { }
-            if (!quiet && process.HasExited && process.ExitCode != 0) { Log(session.File, errors.ToString()); Failed?.Invoke(id, errors.ToString().Trim()); }
+            // WaitForExit without a timeout also waits for the stderr reader to deliver its last
+            // lines, so the report is whole and nothing appends while it is read.
+            if (!quiet && process.HasExited && process.ExitCode != 0) { process.WaitForExit(); Log(session.File, errors.ToString()); Failed?.Invoke(id, errors.ToString().Trim()); }
             process.Dispose();
         }
         return Results.Empty;
