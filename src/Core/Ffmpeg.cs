@@ -59,6 +59,9 @@ public static class Ffmpeg {
     public static Task<IReadOnlyList<string>> EncodersAsync() => encoders ??= DetectEncoders();
 
     private static async Task<IReadOnlyList<string>> DetectEncoders() {
+        // Yields first, so EncodersAsync stores this task before a detection that fails at once
+        // can clear the field below.
+        await Task.Yield();
         var exe = Exe;
         if (exe is null) return [];
         string[] all = ["hevc_nvenc", "h264_nvenc", "hevc_qsv", "h264_qsv", "hevc_amf", "h264_amf", "libx264"];
