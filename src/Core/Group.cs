@@ -148,9 +148,8 @@ public sealed class Group : IDisposable
                                           ["positionMs"] = op?.Position ?? Expected(Protocol.NowMs), ["delayMs"] = 0 });
         }
         boxes.Remove(box);
-        // Removing it from Waiting does not complete the op; a later ready or Tick's deadline
-        // does.
-        op?.Waiting.Remove(box);
+        // The op goes on without it, and starts at once if it was waiting for this box alone.
+        if (op != null && op.Waiting.Remove(box) && op.Waiting.Count == 0) CompleteOp();
         box.ResyncSeq = 0;
         NormalSpeed(box);
         OwnPace();
@@ -195,6 +194,8 @@ public sealed class Group : IDisposable
     {
         if (box.State != null) box.Send(Protocol.Command("stop"));
         boxes.Remove(box);
+        // As in Release: the op no longer waits for it.
+        if (op != null && op.Waiting.Remove(box) && op.Waiting.Count == 0) CompleteOp();
         // Dispose after the client has had time to send the stop.
         Task.Delay(300).ContinueWith(_ => box.Dispose());
         OwnPace();
@@ -646,9 +647,10 @@ public sealed class Group : IDisposable
         }
         else
         {
-            // A disconnected box leaves Active and is no longer waited on.
+            // A disconnected box leaves Active and is no longer waited on; if it was the last one
+            // awaited, the op completes now.
             b.State = null;
-            op?.Waiting.Remove(b);
+            if (op != null && op.Waiting.Remove(b) && op.Waiting.Count == 0) CompleteOp();
         }
         Changed?.Invoke();
     }
