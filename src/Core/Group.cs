@@ -336,6 +336,9 @@ public sealed class Group : IDisposable
         // Only boxes that have reported state are waited on; a box still loading is left to its
         // own join path.
         var active = Active.ToList();
+        // Before any box has reported, as right after a load, the pending op takes the new
+        // position: the loading boxes' readies still complete it, and a new op would wait on none.
+        if (active.Count == 0 && op != null) { op.Position = position; return; }
         op = new Op
         {
             Seq = id,
@@ -349,6 +352,8 @@ public sealed class Group : IDisposable
             b.ResyncSeq = 0;    // a rejoiner mid-flight holding play would stall the seek
             b.Send(SyncSeek(position, id));
         }
+        // With nobody to wait for, it completes now rather than at the deadline.
+        if (active.Count == 0) CompleteOp();
     }
 
     public void SeekBy(long delta)
