@@ -148,8 +148,7 @@ public sealed class Group : IDisposable
                                           ["positionMs"] = op?.Position ?? Expected(Protocol.NowMs), ["delayMs"] = 0 });
         }
         boxes.Remove(box);
-        // The op goes on without it, and starts at once if it was waiting for this box alone.
-        if (op != null && op.Waiting.Remove(box) && op.Waiting.Count == 0) CompleteOp();
+        StopWaitingFor(box);
         box.ResyncSeq = 0;
         NormalSpeed(box);
         OwnPace();
@@ -194,8 +193,7 @@ public sealed class Group : IDisposable
     {
         if (box.State != null) box.Send(Protocol.Command("stop"));
         boxes.Remove(box);
-        // As in Release: the op no longer waits for it.
-        if (op != null && op.Waiting.Remove(box) && op.Waiting.Count == 0) CompleteOp();
+        StopWaitingFor(box);
         // Dispose after the client has had time to send the stop.
         Task.Delay(300).ContinueWith(_ => box.Dispose());
         OwnPace();
@@ -520,6 +518,15 @@ public sealed class Group : IDisposable
         }
     }
 
+    /// <summary>
+    /// A box that leaves or drops is no longer waited on; the op goes on without it, and starts at
+    /// once if it was waiting for that box alone.
+    /// </summary>
+    private void StopWaitingFor(Box b)
+    {
+        if (op != null && op.Waiting.Remove(b) && op.Waiting.Count == 0) CompleteOp();
+    }
+
     public void Rejoin(Box b)
     {
         if (boxes.Contains(b) && b.IsConnected) Join(b);
@@ -652,10 +659,9 @@ public sealed class Group : IDisposable
         }
         else
         {
-            // A disconnected box leaves Active and is no longer waited on; if it was the last one
-            // awaited, the op completes now.
+            // A disconnected box leaves Active and is no longer waited on.
             b.State = null;
-            if (op != null && op.Waiting.Remove(b) && op.Waiting.Count == 0) CompleteOp();
+            StopWaitingFor(b);
         }
         Changed?.Invoke();
     }
