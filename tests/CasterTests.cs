@@ -209,7 +209,7 @@ public class CasterTests
     public async Task TvsAreFoundPairedAndComeBackAfterARestart()
     {
         TestEnv.FreshSettings();
-        await using var tvs = await Receiver.StartAsync(47800, new TvOptions("Bedroom"));
+        await using var tvs = await Receiver.StartAsync(Protocol.DiscoveryPort, new TvOptions("Bedroom"));
         var tv = tvs["Bedroom"];
         using var loop = new Loop();
         var caster = new Caster(loop.Post);

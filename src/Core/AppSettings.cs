@@ -120,7 +120,7 @@ public sealed class SavedDevice
     /// <summary>
     /// Used when a saved device has no port in the JSON.
     /// </summary>
-    public int Port { get; set; } = 47801;
+    public int Port { get; set; } = Protocol.ControlPort;
 
     /// <summary>
     /// Passes Id, Name, Address and Port in that order.
@@ -199,7 +199,7 @@ public sealed class AppSettings
     public bool Topmost { get; set; } = true;
     public string Skin { get; set; } = "mini";
     public string WinampColor { get; set; } = "glass";
-    public int LastDevicePort { get; set; } = 47801;
+    public int LastDevicePort { get; set; } = Protocol.ControlPort;
 
     public static AppSettings Load()
     {

@@ -34,7 +34,7 @@ public sealed class Discovery : IDisposable {
         // PC2TV_DISCOVERY names the one address to probe instead of the broadcasts.
         var only = Environment.GetEnvironmentVariable("PC2TV_DISCOVERY");
         foreach (var broadcast in string.IsNullOrEmpty(only) ? BroadcastAddresses() : new[] { IPAddress.Parse(only) }) {
-            try { udp.Send(Probe, Probe.Length, new IPEndPoint(broadcast, 47800)); } catch { }
+            try { udp.Send(Probe, Probe.Length, new IPEndPoint(broadcast, Protocol.DiscoveryPort)); } catch { }
         }
     }
 
@@ -73,7 +73,7 @@ public sealed class Discovery : IDisposable {
                 var id = Protocol.Str(o, "id") ?? r.RemoteEndPoint.Address.ToString();
                 var name = Protocol.Str(o, "name") ?? Loc.T("Box.DefaultName");
                 var wsPort = (int)Protocol.Long(o, "wsPort");
-                Found?.Invoke(new TvDevice(id, name, r.RemoteEndPoint.Address.ToString(), wsPort > 0 ? wsPort : 47801));
+                Found?.Invoke(new TvDevice(id, name, r.RemoteEndPoint.Address.ToString(), wsPort > 0 ? wsPort : Protocol.ControlPort));
             } catch { }
         }
     }

@@ -115,7 +115,7 @@ public sealed class TvClient : IDisposable
                 await SendAsync(new JsonObject
                 {
                     ["type"] = "hello",
-                    ["v"] = 2,
+                    ["v"] = Protocol.Version,
                     ["pcName"] = Environment.MachineName,
                     ["pcId"] = PcIdentity.Id,
                     ["token"] = PcIdentity.TokenFor(device.Id),
