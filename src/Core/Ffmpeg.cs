@@ -68,8 +68,7 @@ public static class Ffmpeg {
         // All probes run in parallel. found keeps the order of all, so hardware encoders come
         // before libx264 in the result.
         var results = await Task.WhenAll(all.Select(e => TryEncoder(exe, e)));
-        var works = results.ToList();
-        var found = all.Where((_, i) => works[i]).ToList();
+        var found = all.Where((_, i) => results[i]).ToList();
         // Clearing the field makes the next EncodersAsync call start a fresh detection; this task
         // still returns the empty list to its current awaiters.
         if (found.Count == 0) encoders = null; // failure (GPU busy during a probe): don't cache "none"

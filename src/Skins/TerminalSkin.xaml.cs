@@ -216,7 +216,7 @@ public partial class TerminalSkin : SkinBase
         LsFooter.Text = "# " + model.Footer;
         UpButton.IsEnabled = model.CanUp;
         // The shared base routine fills the ListBox from the model.
-        PC2TV.Skins.SkinBase.ShowPlaylist(List, model);
+        ShowPlaylist(List, model);
     }
 
     public override void SetPlaylistOpen(bool open)
