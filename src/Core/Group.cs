@@ -65,7 +65,7 @@ public sealed class Group : IDisposable
     /// Announces a remote request to every other box in its own language, and to the operator
     /// through Hint; the requester gets no hint.
     /// </summary>
-    private void Started(Box from, string key, string time)
+    private void Announce(Box from, string key, string time)
     {
         foreach (var b in boxes.Where(b => b != from))
             b.Send(new JsonObject { ["type"] = "hint", ["text"] = from.Name + ": " + Loc.In(b.Lang, key, time) });
@@ -776,7 +776,7 @@ public sealed class Group : IDisposable
                 time = Protocol.FormatTime(position);
                 break;
         }
-        Started(from, key, time);
+        Announce(from, key, time);
     }
 
     private void SendMembership()
