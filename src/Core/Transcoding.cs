@@ -263,7 +263,7 @@ public static partial class Transcoding
         var height = v.Height;
         // Cap returns non-null only when the source frame is larger than the decoder's maximum for
         // its own codec.
-        if (Mimes.TryGetValue(v.Codec, out var mime) && Cap(caps, mime, v.Width, v.Height) is int w && reason is null)
+        if (Mimes.TryGetValue(v.Codec, out var mime) && Cap(caps, mime, v.Width, v.Height) is not null && reason is null)
             reason = lang => Loc.In(lang, "Transcode.TooBig", Names.GetValueOrDefault(v.Codec, v.Codec), height);
         if (maxHeight is > 0 && height > maxHeight && reason is null)
             reason = lang => Loc.In(lang, "Transcode.Cap", (int)maxHeight);
